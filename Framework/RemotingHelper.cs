@@ -20,12 +20,17 @@ namespace Brarovo.Framework.Src
 		/// The channel serves as well as calls, with the full type filter, since remote objects
 		/// and observers are passed as arguments.
 		/// </summary>
-		public static IChannel CreateAndRegisterIpcChannel([NotNull] string channelName, bool ensureSecurity)
+		public static IChannel CreateAndRegisterIpcChannel([NotNull] string channelName, bool exclusiveAddressUse)
 		{
-			var properties = new Hashtable { ["name"] = channelName, ["portName"] = channelName };
+			var properties = new Hashtable
+			{
+				["name"] = channelName,
+				["portName"] = channelName,
+				["exclusiveAddressUse"] = exclusiveAddressUse
+			};
 			var serverProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full };
 			var channel = new IpcChannel(properties, new BinaryClientFormatterSinkProvider(), serverProvider);
-			ChannelServices.RegisterChannel(channel, ensureSecurity);
+			ChannelServices.RegisterChannel(channel, false);
 			return channel;
 		}
 	}
