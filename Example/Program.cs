@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Reactive.Concurrency;
 using Brarovo.Softphone.Shared;
 
@@ -13,10 +12,9 @@ namespace Brarovo.Softphone.Example
 	{
 		public static void Main(string[] args)
 		{
-			var logsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
 			using (var phone = PhoneFactory.Create(
 				args[0], int.Parse(args[1]), args[2], args[3], false, null, null, NatTraversalMethod.None, string.Empty, false,
-				3600, KeepAliveMode.None, 30, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5), false, logsPath, Scheduler.Default))
+				3600, KeepAliveMode.None, 30, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5), false, "logs", Scheduler.Default))
 			{
 				phone.Connect();
 				Console.WriteLine($"Phone state: {phone.State}");

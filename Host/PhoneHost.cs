@@ -42,7 +42,6 @@ namespace Brarovo.Softphone.Host
 				typeof(IPhoneHostingService), $"ipc://{channelName}/v{version}/HostingService");
 			var host = new PhoneHost();
 			service.Connect(host, pid);
-			Log.Info($"Connected to the hosting service of process {callerId}");
 			// A caller that dies without shutting the host down leaves nobody to serve.
 			var caller = Process.GetProcessById(callerId);
 			while (!host.shutdown.WaitOne(1000) && !caller.HasExited)

@@ -13,9 +13,6 @@ namespace Brarovo.Softphone.Shared
 
 		IObservable<bool> MicrophoneMutedChanged { get; }
 
-		/// <summary>
-		/// Connects to the phone server and registers.
-		/// </summary>
 		void Connect();
 
 		void Disconnect(TimeSpan timeout);
@@ -32,14 +29,8 @@ namespace Brarovo.Softphone.Shared
 	{
 		IObservable<CallState> StateChanges { get; }
 
-		/// <summary>
-		/// The other party's number.
-		/// </summary>
 		string Party { get; }
 
-		/// <summary>
-		/// The login of the phone that holds the call.
-		/// </summary>
 		string UserName { get; }
 
 		string CallId { get; }

@@ -4,7 +4,9 @@ using JetBrains.Annotations;
 namespace Brarovo.Softphone.Shared
 {
 	/// <summary>
-	/// Validated settings of a phone, handed to the host process.
+	/// Validated settings of a phone, handed to the host process. RTP ports, NAT traversal,
+	/// keep-alive, registration expiry and audio detection are the SIP stack's business; the
+	/// stand-in stack has no use for them, so only their validation stands here.
 	/// </summary>
 	[Serializable]
 	public sealed class PhoneSettings
@@ -35,36 +37,21 @@ namespace Brarovo.Softphone.Shared
 				throw new ArgumentNullException(nameof(password));
 			if (natTraversalServerAddress == null)
 				throw new ArgumentNullException(nameof(natTraversalServerAddress));
-			CheckPort(port, nameof(port));
+			Check(port >= 1 && port <= 65535, nameof(port), port);
 			if (useSpecifiedPorts)
 			{
-				CheckPort(minPort, nameof(minPort));
-				CheckPort(maxPort, nameof(maxPort));
-				if (minPort > maxPort)
-					throw new ArgumentOutOfRangeException(nameof(maxPort), maxPort, "The RTP port range ends before it starts.");
+				// A missing port compares false, so it is refused too.
+				Check(minPort >= 1 && minPort <= 65535, nameof(minPort), minPort);
+				Check(maxPort >= minPort && maxPort <= 65535, nameof(maxPort), maxPort);
 			}
-			if (expirationTime <= 0)
-				throw new ArgumentOutOfRangeException(nameof(expirationTime), expirationTime, "Must be positive.");
-			if (keepAliveInterval <= 0)
-				throw new ArgumentOutOfRangeException(nameof(keepAliveInterval), keepAliveInterval, "Must be positive.");
-			if (audioDevicesDetectionTimeout < TimeSpan.Zero)
-				throw new ArgumentOutOfRangeException(nameof(audioDevicesDetectionTimeout), audioDevicesDetectionTimeout, "Must not be negative.");
-			if (connectionTimeout < TimeSpan.Zero)
-				throw new ArgumentOutOfRangeException(nameof(connectionTimeout), connectionTimeout, "Must not be negative.");
+			Check(expirationTime > 0, nameof(expirationTime), expirationTime);
+			Check(keepAliveInterval > 0, nameof(keepAliveInterval), keepAliveInterval);
+			Check(audioDevicesDetectionTimeout >= TimeSpan.Zero, nameof(audioDevicesDetectionTimeout), audioDevicesDetectionTimeout);
+			Check(connectionTimeout >= TimeSpan.Zero, nameof(connectionTimeout), connectionTimeout);
 			this.ServerAddress = serverAddress;
 			this.Port = port;
 			this.Login = login;
 			this.Password = password;
-			this.UseSpecifiedPorts = useSpecifiedPorts;
-			this.MinPort = minPort;
-			this.MaxPort = maxPort;
-			this.NatTraversalMethod = natTraversalMethod;
-			this.NatTraversalServerAddress = natTraversalServerAddress;
-			this.UseAutoNatDetect = useAutoNatDetect;
-			this.ExpirationTime = expirationTime;
-			this.KeepAliveMode = keepAliveMode;
-			this.KeepAliveInterval = keepAliveInterval;
-			this.AudioDevicesDetectionTimeout = audioDevicesDetectionTimeout;
 			this.ConnectionTimeout = connectionTimeout;
 			this.EnableOzekiLog = enableOzekiLog;
 		}
@@ -73,23 +60,13 @@ namespace Brarovo.Softphone.Shared
 		public int Port { get; }
 		public string Login { get; }
 		public string Password { get; }
-		public bool UseSpecifiedPorts { get; }
-		public int? MinPort { get; }
-		public int? MaxPort { get; }
-		public NatTraversalMethod NatTraversalMethod { get; }
-		public string NatTraversalServerAddress { get; }
-		public bool UseAutoNatDetect { get; }
-		public int ExpirationTime { get; }
-		public KeepAliveMode KeepAliveMode { get; }
-		public int KeepAliveInterval { get; }
-		public TimeSpan AudioDevicesDetectionTimeout { get; }
 		public TimeSpan ConnectionTimeout { get; }
 		public bool EnableOzekiLog { get; }
 
-		private static void CheckPort(int? port, string name)
+		private static void Check(bool valid, string name, object value)
 		{
-			if (port == null || port < 1 || port > 65535)
-				throw new ArgumentOutOfRangeException(name, port, "Must be a port number from 1 to 65535.");
+			if (!valid)
+				throw new ArgumentOutOfRangeException(name, value, "The value is out of range.");
 		}
 	}
 }

@@ -28,25 +28,16 @@ namespace Brarovo.Softphone.Shared.Extensions
 
 		private sealed class Source : DisconnectableMarshalByRefObject
 		{
-			public Source(IObservable<T> observable)
-			{
-				this.observable = observable;
-			}
+			public Source(IObservable<T> observable) => this.observable = observable;
 
-			public IDisposable Subscribe(IObserver<T> observer)
-			{
-				return new Subscription(this.observable.Subscribe(observer));
-			}
+			public IDisposable Subscribe(IObserver<T> observer) => new Subscription(this.observable.Subscribe(observer));
 
 			private readonly IObservable<T> observable;
 		}
 
 		private sealed class Observer : DisconnectableMarshalByRefObject, IObserver<T>
 		{
-			public Observer(IObserver<T> observer)
-			{
-				this.observer = observer;
-			}
+			public Observer(IObserver<T> observer) => this.observer = observer;
 
 			public void OnNext(T value) => this.observer.OnNext(value);
 
@@ -59,10 +50,7 @@ namespace Brarovo.Softphone.Shared.Extensions
 
 		private sealed class Subscription : DisconnectableMarshalByRefObject
 		{
-			public Subscription(IDisposable subscription)
-			{
-				this.subscription = subscription;
-			}
+			public Subscription(IDisposable subscription) => this.subscription = subscription;
 
 			public override void Dispose()
 			{

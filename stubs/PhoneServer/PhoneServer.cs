@@ -128,9 +128,6 @@ namespace Brarovo.Softphone.Stubs
 				this.registered.Remove(login);
 		}
 
-		/// <summary>
-		/// A broken peer must not end the sender's connection; its own reader drops it.
-		/// </summary>
 		private static void Send(StreamWriter writer, string line)
 		{
 			try
@@ -139,6 +136,7 @@ namespace Brarovo.Softphone.Stubs
 			}
 			catch (IOException)
 			{
+				// A broken peer must not end the sender's connection; its own reader drops it.
 			}
 		}
 

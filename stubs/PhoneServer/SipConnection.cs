@@ -14,27 +14,17 @@ namespace Brarovo.Softphone.Stubs
 	/// </summary>
 	public sealed class SipConnection : IDisposable
 	{
-		/// <exception cref="SocketException">The server refused or is unreachable.</exception>
-		/// <exception cref="TimeoutException">No answer in time.</exception>
 		public SipConnection(string address, int port, TimeSpan timeout, Action<string> trace = null)
 		{
 			this.timeout = timeout;
 			this.trace = trace;
-			try
-			{
-				if (!this.client.ConnectAsync(address, port).Wait(timeout))
-					throw new TimeoutException($"No answer from {address}:{port} within {timeout}");
-			}
-			catch (AggregateException ex) when (ex.InnerException is SocketException)
+			var connecting = this.client.BeginConnect(address, port, null, null);
+			if (!connecting.AsyncWaitHandle.WaitOne(timeout))
 			{
 				this.client.Close();
-				throw ex.InnerException;
+				throw new TimeoutException($"No answer from {address}:{port} within {timeout}");
 			}
-			catch (TimeoutException)
-			{
-				this.client.Close();
-				throw;
-			}
+			this.client.EndConnect(connecting);
 			this.writer = new StreamWriter(this.client.GetStream()) { AutoFlush = true };
 			new Thread(this.Read) { IsBackground = true }.Start();
 		}
