@@ -4,9 +4,8 @@ using JetBrains.Annotations;
 namespace Brarovo.Softphone.Shared
 {
 	/// <summary>
-	/// Validated settings of a phone, handed to the host process. RTP ports, NAT traversal,
-	/// keep-alive, registration expiry and audio detection are the SIP stack's business; the
-	/// stand-in stack has no use for them, so only their validation stands here.
+	/// Validated settings of a phone, handed to the host process; it keeps those that the
+	/// stand-in SIP stack uses.
 	/// </summary>
 	[Serializable]
 	public sealed class PhoneSettings

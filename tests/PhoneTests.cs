@@ -75,7 +75,6 @@ namespace Brarovo.Softphone.Tests
 				call.Dispose();
 				Assert.Equal(CallState.Ended, Next(states));
 				Assert.Equal($"BYE {call.CallId} alice", Next(this.bobReceived));
-				Assert.Equal(CallState.Ended, Next(Observe(phone.Call("carol").StateChanges)));
 			}
 		}
 

@@ -1,6 +1,5 @@
 // Stand-in for the SIP phone server (registrar and PBX), which can't be had here: a plain line
-// protocol over TCP on 127.0.0.1 that checks passwords, keeps who is registered and relays call
-// messages between registered phones.
+// protocol over TCP on 127.0.0.1.
 using System;
 using System.Collections.Generic;
 using System.IO;

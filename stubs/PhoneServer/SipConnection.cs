@@ -1,5 +1,5 @@
 // Stand-in for the VoIP SIP stack that the host's phone runs on, which no registry here serves: a
-// connection to the stand-in phone server. RTP, NAT traversal, keep-alive and audio are not its work.
+// connection to the stand-in phone server.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
