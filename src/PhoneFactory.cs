@@ -85,10 +85,18 @@ namespace Brarovo.Softphone
 				connectionTimeout,
 				enableOzekiLog);
 			// The hosting service is reachable only through the returned phone: disposing the
-			// phone disposes it.
+			// phone disposes it, and a failed start disposes it here.
 			var phoneHostingService = new PhoneHostingService(settings, logsPath, callbackScheduler);
-			// Blocks until a host process has started and connected.
-			return phoneHostingService.Start();
+			try
+			{
+				// Blocks until a host process has started and connected.
+				return phoneHostingService.Start();
+			}
+			catch (Exception)
+			{
+				phoneHostingService.Dispose();
+				throw;
+			}
 		}
 	}
 }

@@ -69,6 +69,8 @@ namespace Brarovo.Softphone
 				}
 				ChannelServices.UnregisterChannel(this.ipcChannel);
 				base.Dispose();
+				// Releases a restart waiting for a host, which then sees Disposed.
+				this.underlyingPhoneWaitHandle.Set();
 			}
 		}
 
@@ -92,7 +94,8 @@ namespace Brarovo.Softphone
 				catch (Exception)
 				{
 					// A failed Create leaves a running host with no phone, so it is stopped before
-					// rethrowing.
+					// rethrowing, with Exited unhooked so that no new host is started.
+					child.Item2.Exited -= OnChildProcessExited;
 					StopHost();
 					throw;
 				}
@@ -107,7 +110,11 @@ namespace Brarovo.Softphone
 			lock (this.syncObj)
 			{
 				if (base.Disposed)
+				{
+					// A host that connects too late is shut down.
+					phoneHost.Shutdown();
 					return;
+				}
 				Process childProcess;
 				try
 				{
@@ -143,7 +150,7 @@ namespace Brarovo.Softphone
 					CreateNoWindow = true,
 					UseShellExecute = false,
 					RedirectStandardError = true
-				});
+				}).BeginErrorReadLine();
 		}
 
 		private static string EscapeArgument(string value)
