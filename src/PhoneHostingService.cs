@@ -61,10 +61,10 @@ namespace Brarovo.Softphone
 					return;
 				// Exited is unhooked before stopping, so a deliberate shutdown does not trigger
 				// the automatic restart.
-				if (this.child.Item2 != null)
+				if (this.child.Process != null)
 				{
-					this.child.Item2.Exited -= this.OnChildProcessExited;
-					this.child.Item2.EnableRaisingEvents = false;
+					this.child.Process.Exited -= this.OnChildProcessExited;
+					this.child.Process.EnableRaisingEvents = false;
 					this.StopHost();
 				}
 				ChannelServices.UnregisterChannel(this.ipcChannel);
@@ -87,7 +87,7 @@ namespace Brarovo.Softphone
 					throw new ObjectDisposedException(nameof (PhoneHostingService));
 				try
 				{
-					var underlyingPhone = child.Item1.Create(settings);
+					var underlyingPhone = child.Host.Create(settings);
 					phoneWrapper.SetUnderlyingPhone(underlyingPhone);
 					return phoneWrapper;
 				}
@@ -95,7 +95,7 @@ namespace Brarovo.Softphone
 				{
 					// A failed Create leaves a running host with no phone, so it is stopped before
 					// rethrowing, with Exited unhooked so that no new host is started.
-					child.Item2.Exited -= OnChildProcessExited;
+					child.Process.Exited -= OnChildProcessExited;
 					StopHost();
 					throw;
 				}
@@ -164,14 +164,14 @@ namespace Brarovo.Softphone
 
 		private void StopHost()
 		{
-			if (this.child.Item2 == null)
+			if (this.child.Process == null)
 				return;
 			Log.Debug($"Stopping phone host process...");
 			try
 			{
 				// A graceful shutdown is tried first; Kill is used only if the remoting call
 				// fails.
-				this.child.Item1.Shutdown();
+				this.child.Host.Shutdown();
 				Log.Debug($"Phone host process has been stopped");
 				// The child is cleared only on graceful shutdown; after Kill it stays set.
 				this.child = (null, null);
@@ -183,7 +183,7 @@ namespace Brarovo.Softphone
 			}
 			try
 			{
-				this.child.Item2.Kill();
+				this.child.Process.Kill();
 				Log.Debug($"Phone host process has been killed");
 			}
 			catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
@@ -216,7 +216,7 @@ namespace Brarovo.Softphone
 					return;
 				try
 				{
-					var underlyingPhone = this.child.Item1.Create(this.settings);
+					var underlyingPhone = this.child.Host.Create(this.settings);
 					this.phoneWrapper.SetUnderlyingPhone(underlyingPhone);
 					// Unlike Start, a restart also connects the phone, since the caller already
 					// connected the previous one.
@@ -238,7 +238,7 @@ namespace Brarovo.Softphone
 		private readonly AutoResetEvent underlyingPhoneWaitHandle = new AutoResetEvent(false);
 		private readonly int pid = Process.GetCurrentProcess().Id;
 		private readonly PhoneWrapper phoneWrapper;
-		private (IPhoneHost, Process) child;
+		private (IPhoneHost Host, Process Process) child;
 		private static readonly ILog Log = LogFactory.Instance.GetLogger<PhoneHostingService>();
 		private static readonly TimeSpan HostProcessRestartDelay = TimeSpan.FromSeconds(1d);
 	}
