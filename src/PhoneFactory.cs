@@ -25,7 +25,7 @@ namespace Brarovo.Softphone
 		/// <param name="port">Remote phone server port.</param>
 		/// <param name="login">Phone login.</param>
 		/// <param name="password">Phone secret.</param>
-		/// <param name="useSpecifiedPorts">Use specified rangePorts for RTP.</param>
+		/// <param name="useSpecifiedPorts">Use the specified port range for RTP.</param>
 		/// <param name="minPort">RTP port range start.</param>
 		/// <param name="maxPort">RTP port range end.</param>
 		/// <param name="natTraversalMethod">Type of NAT traversal support.</param>

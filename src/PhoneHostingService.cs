@@ -46,8 +46,8 @@ namespace Brarovo.Softphone
 			var assemblyVersion = AssemblyHelper.GetAssemblyVersion(Assembly.GetEntryAssembly());
 			// The URI carries the entry assembly version, so a host only reaches a service of the
 			// matching version.
-			string phoneHostingServeUri = $"v{assemblyVersion}/HostingService";
-			RemotingServices.Marshal(this, phoneHostingServeUri, typeof (IPhoneHostingService));
+			string phoneHostingServiceUri = $"v{assemblyVersion}/HostingService";
+			RemotingServices.Marshal(this, phoneHostingServiceUri, typeof (IPhoneHostingService));
 			// The wrapper is created once and survives host restarts; only its underlying phone is
 			// swapped.
 			this.phoneWrapper = new PhoneWrapper(callbackScheduler, this, Log);
