@@ -1,5 +1,7 @@
 using System;
+using System.Reactive.Concurrency;
 using System.Reactive.Subjects;
+using System.Runtime.Remoting;
 using log4net;
 using Brarovo.Softphone.Shared;
 
@@ -14,7 +16,7 @@ namespace Brarovo.Softphone.Wrappers
 
 		public IncomingPhoneCallWrapper(
 			IIncomingPhoneCall underlyingCall, 
-			System.Reactive.Concurrency.IScheduler callbackScheduler,
+			IScheduler callbackScheduler,
 			Subject<CallState> emergencyTermination, 
 			ILog log): base(underlyingCall, callbackScheduler, emergencyTermination, log)
 		{
@@ -27,7 +29,7 @@ namespace Brarovo.Softphone.Wrappers
 			{
 				underlyingCall.Accept();
 			}
-			catch (System.Runtime.Remoting.RemotingException ex)
+			catch (RemotingException ex)
 			{
 				Log.Warn("Exception on accepting underlying call: " + ex.Message);
 				return;

@@ -1,3 +1,4 @@
+using System.Reactive.Concurrency;
 using System.Reactive.Subjects;
 using log4net;
 using Brarovo.Softphone.Shared;
@@ -12,7 +13,7 @@ namespace Brarovo.Softphone.Wrappers
 	{
 		public OutcomingPhoneCallWrapper(
 			IPhoneCall underlyingCall,
-			System.Reactive.Concurrency.IScheduler callbackScheduler,
+			IScheduler callbackScheduler,
 			Subject<CallState> emergencyTermination,
 			ILog log)
 			: base(underlyingCall, callbackScheduler, emergencyTermination, log)

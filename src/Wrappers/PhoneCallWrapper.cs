@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
@@ -18,13 +19,13 @@ namespace Brarovo.Softphone.Wrappers
 	internal abstract class PhoneCallWrapper : IPhoneCall
 	{
 		private readonly IPhoneCall underlyingCall;
-		private readonly System.Reactive.Concurrency.IScheduler callbackScheduler;
+		private readonly IScheduler callbackScheduler;
 		private readonly Subject<CallState> emergencyTermination;
 		protected readonly ILog Log;
 
 		protected PhoneCallWrapper(
 			[NotNull] IPhoneCall underlyingCall, 
-			[NotNull] System.Reactive.Concurrency.IScheduler callbackScheduler,
+			[NotNull] IScheduler callbackScheduler,
 			[NotNull] Subject<CallState> emergencyTermination,
 			[NotNull] ILog log)
 		{

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime.Remoting;
@@ -7,7 +8,6 @@ using log4net;
 using Brarovo.Softphone.Shared;
 using Brarovo.Softphone.Shared.Exceptions;
 using Brarovo.Softphone.Shared.Extensions;
-using InvalidOperationException = System.InvalidOperationException;
 
 namespace Brarovo.Softphone.Wrappers
 {
@@ -17,7 +17,7 @@ namespace Brarovo.Softphone.Wrappers
 	/// </summary>
 	internal sealed class PhoneWrapper : IPhone
 	{
-		public PhoneWrapper(System.Reactive.Concurrency.IScheduler callbackScheduler, IDisposable parent, ILog log)
+		public PhoneWrapper(IScheduler callbackScheduler, IDisposable parent, ILog log)
 		{
 			if (callbackScheduler == null)
 				throw new ArgumentNullException(nameof(callbackScheduler));
@@ -157,7 +157,7 @@ namespace Brarovo.Softphone.Wrappers
 		private readonly Subject<bool> microphoneMutedChanged = new Subject<bool>();
 		private readonly Subject<CallState> emergencyCallTermination = new Subject<CallState>();
 		private IPhone underlyingPhone;
-		private readonly System.Reactive.Concurrency.IScheduler callbackScheduler;
+		private readonly IScheduler callbackScheduler;
 		private readonly IDisposable parent;
 		private readonly ILog log;
 	}
